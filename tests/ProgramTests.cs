@@ -32,18 +32,17 @@ namespace SetEnv.Tests
             return process.ExitCode;
         }
 
-        // The vendor keys directly under software, WOW6432Node left out.
-        string[] VendorKeys(string parent) =>
-            Directory.GetDirectories(parent).Where(d => Path.GetFileName(d) != "wow6432node").ToArray();
+        // The two vendor keys directly under parent, WOW6432Node left out.
+        static string[] VendorKeys(string parent)
+        {
+            string[] keys = Directory.GetDirectories(parent).Where(d => Path.GetFileName(d) != "wow6432node").ToArray();
+            Assert.Equal(2, keys.Length);
+            return keys;
+        }
 
         static string Value(string key, string name)
         {
-            string file = Path.Combine(key, "values.xml");
-            if (!File.Exists(file))
-            {
-                return null;
-            }
-            Match match = Regex.Match(File.ReadAllText(file), "<value name=\"" + name + "\"\\s+type=\"string\">([^<]*)</value>");
+            Match match = Regex.Match(File.ReadAllText(Path.Combine(key, "values.xml")), "<value name=\"" + name + "\"\\s+type=\"string\">([^<]*)</value>");
             return match.Success ? match.Groups[1].Value : null;
         }
 
@@ -52,7 +51,6 @@ namespace SetEnv.Tests
         {
             Assert.Equal(0, Run(@"/R k0=v0,@path=Shop\Info,k=v,e="));
             string[] vendors = VendorKeys(Registry);
-            Assert.Equal(2, vendors.Length);
             foreach (string vendor in vendors)
             {
                 string key = Path.Combine(vendor, "shop", "info");
@@ -70,6 +68,22 @@ namespace SetEnv.Tests
             {
                 Assert.Equal("v", Value(Path.Combine(vendor, "shop", "info"), "k"));
             }
+        }
+
+        [Fact]
+        public void SystemProperties_WritesRegistryJsonLanguageAndCountry()
+        {
+            Assert.Equal(0, Run("/P model=X1,serial=,bad", "de_DE.UTF-8"));
+            foreach (string vendor in VendorKeys(Registry))
+            {
+                string key = Path.Combine(vendor, "system properties");
+                Assert.Equal("X1", Value(key, "model"));
+                Assert.Equal("de", Value(key, "language"));
+                Assert.Equal("de", Value(key, "country"));
+                Assert.Null(Value(key, "serial"));
+            }
+            Assert.Equal("{\"SysProperties\":{\"model\":\"X1\"}}",
+                File.ReadAllText(Path.Combine(work, @"C:\System.sav\util\custom.json")));
         }
 
         [Fact]
@@ -107,7 +121,6 @@ namespace SetEnv.Tests
         public void Environment_ItemWithoutEqualsDoesNotStopLaterSwitches()
         {
             Assert.Equal(0, Run("/E A=1,bad /R @path=Custom,k=v"));
-            Assert.Equal(2, VendorKeys(Registry).Length);
             foreach (string vendor in VendorKeys(Registry))
             {
                 Assert.Equal("v", Value(Path.Combine(vendor, "custom"), "k"));
