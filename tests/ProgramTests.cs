@@ -62,9 +62,9 @@ namespace SetEnv.Tests
 
             Directory.CreateDirectory(Path.Combine(work, @"C:\Program Files (x86)"));
             Assert.Equal(0, Run(@"/R @path=Shop\Info,k=v"));
-            string wow = Path.Combine(Registry, "wow6432node");
-            Assert.Equal(vendors.Select(Path.GetFileName), VendorKeys(wow).Select(Path.GetFileName));
-            foreach (string vendor in VendorKeys(wow))
+            string[] wowVendors = VendorKeys(Path.Combine(Registry, "wow6432node"));
+            Assert.Equal(vendors.Select(Path.GetFileName), wowVendors.Select(Path.GetFileName));
+            foreach (string vendor in wowVendors)
             {
                 Assert.Equal("v", Value(Path.Combine(vendor, "shop", "info"), "k"));
             }
