@@ -53,12 +53,11 @@ namespace SetEnv
                 return;
             }
 
-            string commandValue = args[0];
             string commandLine = Environment.CommandLine;
             Console.WriteLine("Command         : " + commandLine);
 
             /* Remove Executable Name */
-            string paramOption = commandLine.Substring(commandLine.IndexOf(commandValue));
+            string paramOption = String.Join(" ", args);
             paramOption = paramOption.Trim();
             Console.WriteLine("Set Environment : " + paramOption);
 
@@ -78,7 +77,7 @@ namespace SetEnv
                 }
                 else if (commandLineParam.StartsWith("R", StringComparison.OrdinalIgnoreCase))
                 {
-                    SetCustomRegInfo(commandLineParam.Substring(2).Trim());
+                    SetCustomRegInfo(commandLineParam.Substring(1).Trim());
                 }
             }
         }
@@ -162,7 +161,8 @@ namespace SetEnv
                     if (strKey.Length != 0 && strValue.Length != 0)
                     {
                         SetRegSysProp(strKey, strValue);
-                        strReg = String.Format("{0},\"{1}\":\"{2}\"", strReg, strKey, strValue);
+                        strReg = String.Format("{0},\"{1}\":\"{2}\"", strReg, strKey.Replace(@"\", @"\\").Replace("\"", "\\\""),
+                            strValue.Replace(@"\", @"\\").Replace("\"", "\\\""));
                     }
                 }
                 catch (Exception)
@@ -193,7 +193,7 @@ namespace SetEnv
             {
                 try
                 {
-                    paramValues = reglist.Split(splitchar);
+                    paramValues = reglist.Split(splitchar, 2);
 
                     if(paramValues.Length > 1)
                     {
