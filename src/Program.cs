@@ -108,38 +108,38 @@ namespace SetEnv
         {
             try
             {
-                RegistryKey key1 = null;
-                RegistryKey key2 = null;
-                RegistryKey key3 = null;
-                RegistryKey key4 = null;
+                RegistryKey ixvevoKey = null;
+                RegistryKey ixvevoWowKey = null;
+                RegistryKey velvitoKey = null;
+                RegistryKey velvitoWowKey = null;
 
-                key1 = Registry.LocalMachine.CreateSubKey(@"Software\IXVEVO\" + path);
-                key3 = Registry.LocalMachine.CreateSubKey(@"Software\Velvito-Calmelix\" + path);
+                ixvevoKey = Registry.LocalMachine.CreateSubKey(@"Software\IXVEVO\" + path);
+                velvitoKey = Registry.LocalMachine.CreateSubKey(@"Software\Velvito-Calmelix\" + path);
                 if (Directory.Exists(@"C:\Program Files (x86)") == true)
                 {
-                    key2 = Registry.LocalMachine.CreateSubKey(@"Software\WOW6432Node\IXVEVO\" + path);
-                    key4 = Registry.LocalMachine.CreateSubKey(@"Software\WOW6432Node\Velvito-Calmelix\" + path);
+                    ixvevoWowKey = Registry.LocalMachine.CreateSubKey(@"Software\WOW6432Node\IXVEVO\" + path);
+                    velvitoWowKey = Registry.LocalMachine.CreateSubKey(@"Software\WOW6432Node\Velvito-Calmelix\" + path);
                 }
 
-                if (key1 != null)
+                if (ixvevoKey != null)
                 {
-                    key1.SetValue(name, value);
-                    key1.Close();
+                    ixvevoKey.SetValue(name, value);
+                    ixvevoKey.Close();
                 }
-                if (key3 != null)
+                if (velvitoKey != null)
                 {
-                    key3.SetValue(name, value);
-                    key3.Close();
+                    velvitoKey.SetValue(name, value);
+                    velvitoKey.Close();
                 }
-                if (key2 != null)
+                if (ixvevoWowKey != null)
                 {
-                    key2.SetValue(name, value);
-                    key2.Close();
+                    ixvevoWowKey.SetValue(name, value);
+                    ixvevoWowKey.Close();
                 }
-                if (key4 != null)
+                if (velvitoWowKey != null)
                 {
-                    key4.SetValue(name, value);
-                    key4.Close();
+                    velvitoWowKey.SetValue(name, value);
+                    velvitoWowKey.Close();
                 }
             }
             catch(Exception)
